@@ -396,7 +396,7 @@ namespace Cartouche.Installer
                 Progress(0.08);
                 status.Text = update != null ? T("Mise à jour de Cartouche…", "Updating Cartouche…") : T("Installation de Cartouche…", "Installing Cartouche…");
                 var folder = InstallFolder();
-                // starting is computed but not read anywhere below.
+                // An empty folder means a fresh install, whose progress is read from the bytes written.
                 var starting = SizeOf(folder) == 0;
                 var t0 = DateTime.UtcNow;
                 // /S asks the setup to run silently; an update also passes --updated.
@@ -406,13 +406,13 @@ namespace Cartouche.Installer
                 while (!process.HasExited)
                 {
                     await Task.Delay(250);
-                    double byBytes = 0;
+                    double byBytes = starting ? (double)SizeOf(folder) / Build.InstalledBytes : 0;
                     // Time-based estimate that approaches but never reaches 1: after 7 s it is
-                    // about 0.63, after 14 s about 0.86. Scaled by 0.85 and capped at 0.99, the
-                    // bar stops near 0.08 + 0.88 × 0.85 ≈ 0.83 until the setup exits.
+                    // about 0.63, after 14 s about 0.86. Scaled by 0.85 and capped at 0.99, an
+                    // update's bar stops near 0.08 + 0.88 × 0.85 ≈ 0.83 until the setup exits.
                     double byTime = 1 - Math.Exp(-(DateTime.UtcNow - t0).TotalSeconds / 7); // asymptote, never a fake finish
-                    // byBytes stays 0 here, so only the time curve moves the bar. Progress also
-                    // never lets it go backwards.
+                    // On an update byBytes stays 0, so only the time curve moves the bar. Progress
+                    // also never lets it go backwards.
                     Progress(0.08 + 0.88 * Math.Min(0.99, Math.Max(byBytes, byTime * 0.85)));
                 }
                 // The catch returns, so exit is always assigned when the code below runs.
