@@ -402,7 +402,7 @@ namespace Cartouche.Installer
                 // /S asks the setup to run silently; an update also passes --updated.
                 // UseShellExecute is false so the exe is started directly.
                 var info = new ProcessStartInfo(setup, update != null ? "--updated /S" : "/S") { UseShellExecute = false };
-                var process = Process.Start(info);
+                using var process = Process.Start(info);
                 while (!process.HasExited)
                 {
                     await Task.Delay(250);
