@@ -1,10 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-
 namespace Cartouche.Installer
 {
     /// <summary>
