@@ -81,7 +81,7 @@ namespace Cartouche.Installer
             close = new Border();
             preview = Array.IndexOf(Environment.GetCommandLineArgs(), "--preview") > 0;
             update = Arg("--update");
-            version = Arg("--version") ?? "0.1.190"; // stamped per release; --version overrides
+            version = Arg("--version") ?? Build.Version; // stamped per release; --version overrides
             quiet = Array.IndexOf(Environment.GetCommandLineArgs(), "--quiet") > 0;
 
             Title = "Cartouche";
@@ -306,7 +306,7 @@ namespace Cartouche.Installer
         }
 
         static string InstallFolder()
-            => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "@cartouchedesktop");
+            => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", Build.Folder);
 
         static long SizeOf(string folder)
         {
@@ -355,7 +355,7 @@ namespace Cartouche.Installer
                 return;
             }
 
-            var setup = update ?? Path.Combine(Path.GetTempPath(), "Cartouche-Setup-0.1.190.exe");
+            var setup = update ?? Path.Combine(Path.GetTempPath(), "Cartouche-Setup-" + Build.Version + ".exe");
             int exit;
             try
             {
